@@ -1,0 +1,132 @@
+/*
+ * Holds the main window's bindable state for meeting setup, provider and model choice, input
+ * files, recording, processing progress, validation, API errors and report browsing.
+ * CommunityToolkit's generator turns each marked field into a public PascalCase property that
+ * raises change notifications, so bindings must use those properties, not the fields. The class
+ * must stay partial for that generated code to compile into it.
+ */
+using IxleLia.Application.Models;using CommunityToolkit.Mvvm.ComponentModel;namespace IxleLia.App.ViewModels;
+
+public sealed partial class MainWindowViewModel : ViewModelBase
+{
+    /// <summary>
+    /// The four option selections start as a storage value paired with the label "-", so they are
+    /// non-null from construction.
+    /// </summary>
+    [ObservableProperty]
+    private SelectableOption selectedMeetingMode = new(MeetingMode.BossAndSubordinate.ToStorageValue(), "-");
+
+    [ObservableProperty]
+    private SelectableOption selectedProvider = new("codex", "-");
+
+    [ObservableProperty]
+    private SelectableOption selectedReportLanguage = new(ReportLanguage.ZhTw.ToStorageValue(), "-");
+
+    [ObservableProperty]
+    private SelectableOption selectedTranscriptionAccuracy = new(TranscriptionAccuracyLevel.Medium.ToStorageValue(), "-");
+
+    /// <summary>
+    /// Without an initializer this stays null until assigned, as does the model selection below.
+    /// </summary>
+    [ObservableProperty]
+    private IxleLia.App.Localization.LanguageOption selectedLanguage;
+
+    [ObservableProperty]
+    private ModelOption selectedModel;
+
+    [ObservableProperty]
+    private string customModelId;
+
+    /// <summary>
+    /// Starts at 0, the first tab.
+    /// </summary>
+    [ObservableProperty]
+    private int reportsTabIndex;
+
+    [ObservableProperty]
+    private string reportSearch;
+
+    [ObservableProperty]
+    private string topic;
+
+    [ObservableProperty]
+    private string miniPrompt;
+
+    [ObservableProperty]
+    private string meetingNotes;
+
+    [ObservableProperty]
+    private string apiKey;
+
+    /// <summary>
+    /// Defaults to false.
+    /// </summary>
+    [ObservableProperty]
+    private bool isApiKeyRevealed;
+
+    [ObservableProperty]
+    private string transcriptFilePath;
+
+    [ObservableProperty]
+    private string transcriptText;
+
+    [ObservableProperty]
+    private string outputDirectory;
+
+    [ObservableProperty]
+    private string statusMessage;
+
+    [ObservableProperty]
+    private string generatedReportPath;
+
+    [ObservableProperty]
+    private string captureTitle;
+
+    [ObservableProperty]
+    private string captureDetail;
+
+    [ObservableProperty]
+    private string captureRecommendedAction;
+
+    [ObservableProperty]
+    private string captureReadinessLabel;
+
+    [ObservableProperty]
+    private bool captureIsReady;
+
+    [ObservableProperty]
+    private string recordingStatusText;
+
+    [ObservableProperty]
+    private string elapsedText;
+
+    [ObservableProperty]
+    private bool isBusy;
+
+    [ObservableProperty]
+    private bool isRecording;
+
+    [ObservableProperty]
+    private string validationMessage;
+
+    [ObservableProperty]
+    private string lastAudioFilePath;
+
+    /// <summary>
+    /// Defaults to false, with the title and message strings null until assigned.
+    /// </summary>
+    [ObservableProperty]
+    private bool hasApiError;
+
+    [ObservableProperty]
+    private string apiErrorTitle;
+
+    [ObservableProperty]
+    private string apiErrorMessage;
+
+    /// <summary>
+    /// Starts at 0.
+    /// </summary>
+    [ObservableProperty]
+    private int processingStep;
+}

@@ -1,0 +1,12 @@
+namespace IxleLia.Domain.Templates;
+
+/// <summary>
+/// Defines the structural behavior and user-editable mini-prompt of a report.
+/// </summary>
+public sealed record ReportTemplate(
+    string Id,
+    string Name,
+    string Description,
+    string SystemPromptOverride,
+    string MiniPromptDefault,
+    bool IsBuiltIn);

@@ -1,0 +1,9 @@
+namespace IxleLia.Domain.Transcript;
+
+/// <summary>
+/// Owns the raw transcript text, the normalized text body, and the derived chunks.
+/// </summary>
+public sealed record TranscriptSnapshot(
+    string RawText,
+    string NormalizedText,
+    System.Collections.Generic.IReadOnlyList<TranscriptChunk> Chunks);
