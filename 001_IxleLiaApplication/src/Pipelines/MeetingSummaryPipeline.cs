@@ -289,7 +289,7 @@ public sealed class MeetingSummaryPipeline
         /// Single-pass is attempted when the entire transcript fits within this limit.
         /// </summary>
         internal static int GetMaxChunkCharacters(AiProviderKind provider) =>
-            provider == AiProviderKind.OpenAi
+            provider == AiProviderKind.OpenAI
                 ? 500_000  // ~125K tokens at 4 chars/token
                 : 2_000_000; // ~500K tokens at 4 chars/token
 

@@ -197,7 +197,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 transcriptFilePath ?? (string.IsNullOrWhiteSpace(TranscriptFilePath) ? null : TranscriptFilePath.Trim()),
                 TranscriptText.Trim(),
                 SelectedTemplate?.Id ?? "general",
-                SelectedTemplate?.Template.SystemPromptOverride ?? string.Empty,
+                SelectedTemplate?.Template.SystemPrompt ?? string.Empty,
                 SelectedReportLanguage.Value as string ?? "",
                 ModelId: EffectiveModelId(),
                 MeetingNotes: MeetingNotes.Trim());

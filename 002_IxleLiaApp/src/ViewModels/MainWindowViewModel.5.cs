@@ -502,10 +502,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SelectedTemplate = pick;
         // A template's default mini prompt only fills an empty MiniPrompt and never overwrites
         // text the user has typed.
-        if (!string.IsNullOrWhiteSpace(pick.Template.MiniPromptDefault)
+        if (!string.IsNullOrWhiteSpace(pick.Template.Placeholder)
             && string.IsNullOrWhiteSpace(MiniPrompt))
         {
-            MiniPrompt = pick.Template.MiniPromptDefault;
+            MiniPrompt = pick.Template.Placeholder;
         }
         PendingTemplate = null;
         ShowTemplatePicker = false;
@@ -623,7 +623,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // OutputDirectory), the transcript path and the selected template id, or "general"
             // when none is selected.
             var context = new MeetingContext(
-                MeetingMode.InPersonMeeting,
+                MeetingMode.PhysicalMeeting,
                 SelectedReportTitle,
                 string.Empty,
                 Path.GetDirectoryName(SelectedReportFilePath) ?? OutputDirectory,

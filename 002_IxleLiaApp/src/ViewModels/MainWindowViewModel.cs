@@ -207,9 +207,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         MeetingModes = BuildMeetingModes();
         Providers =
         [
-            new SelectableOption("OpenAI", "GPT-5.4 mini", AiProviderKind.OpenAi),
-            new SelectableOption("Claude", "Anthropic Claude", AiProviderKind.Claude),
-            new SelectableOption("Gemini", "Google Gemini", AiProviderKind.Gemini)
+            new SelectableOption("OpenAI", "GPT-5.4 mini", AiProviderKind.OpenAI),
+            new SelectableOption("Claude", "Anthropic Claude", AiProviderKind.Anthropic),
+            new SelectableOption("Gemini", "Google Gemini", AiProviderKind.Google)
         ];
         ReportLanguages = BuildReportLanguages();
         TranscriptionAccuracies = BuildTranscriptionAccuracies();
@@ -358,8 +358,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Parses "Name=id" pairs separated by ';'. Given "OpenAi=a;Claude=b", both entries are kept.
-    /// Pairs with '=' first or last, like "=x" or "Gemini=", are skipped, as are names
+    /// Parses "Name=id" pairs separated by ';'. Given "OpenAI=a;Anthropic=b", both entries are kept.
+    /// Pairs with '=' first or last, like "=x" or "Google=", are skipped, as are names
     /// Enum.TryParse rejects. A later pair for the same provider overwrites an earlier one, and
     /// everything after the first '=' is the id.
     /// </summary>

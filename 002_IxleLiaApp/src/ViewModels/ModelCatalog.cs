@@ -28,7 +28,7 @@ public static class ModelCatalog
     public static IReadOnlyList<ModelOption> For(AiProviderKind provider) =>
         provider switch
         {
-            AiProviderKind.OpenAi => new[]
+            AiProviderKind.OpenAI => new[]
             {
                 new ModelOption("GPT-5.4 mini", "gpt-5.4-mini"),
                 new ModelOption("GPT-5.5", "gpt-5.5"),
@@ -55,7 +55,7 @@ public static class ModelCatalog
     public static ModelOption Default(AiProviderKind provider)
     {
         var options = For(provider);
-        // The first listed model is the default, for example GPT-5.4 mini for OpenAi; with no
+        // The first listed model is the default, for example GPT-5.4 mini for OpenAI; with no
         // models, a placeholder with an empty Id is returned.
         return options.Count > 0 ? options[0] : new ModelOption("Default", string.Empty);
     }

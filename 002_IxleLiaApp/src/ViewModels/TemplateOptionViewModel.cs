@@ -21,7 +21,7 @@ public sealed partial class TemplateOptionViewModel : ObservableObject
     public ReportTemplate Template { get; }
 
     public string Id => Template.Id;
-    public string Name => Template.Name;
+    public string Name => Template.DisplayName;
     public string Description => Template.Description;
     public bool IsBuiltIn => Template.IsBuiltIn;
 

@@ -39,7 +39,7 @@ public sealed class ExternalProcessAudioRecordingService : IAudioRecordingServic
 
         progress.Report(new AudioCaptureProgress(0, TimeSpan.Zero, "Preparing audio capture"));
 
-        var captureMode = meetingMode == MeetingMode.VirtualCall ? "system" : "microphone";
+        var captureMode = meetingMode == MeetingMode.OnlineMeeting ? "system" : "microphone";
         var session = await StartHelperSessionAsync(captureMode, outputFilePath, progress, cancellationToken);
         // Set before the ready wait, so a concurrent start is rejected even while the helper is
         // still starting.
@@ -71,7 +71,7 @@ public sealed class ExternalProcessAudioRecordingService : IAudioRecordingServic
             throw;
         }
 
-        if (meetingMode == MeetingMode.VirtualCall)
+        if (meetingMode == MeetingMode.OnlineMeeting)
         {
             // The microphone is also captured as a sidecar next to the system audio. Failure here must
             // never break the recording—it only degrades the final "them vs you" labeling.

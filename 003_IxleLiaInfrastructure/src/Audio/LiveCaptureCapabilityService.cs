@@ -70,7 +70,7 @@ public sealed class LiveCaptureCapabilityService : ILiveCaptureCapabilityService
     {
         if (OperatingSystem.IsWindows())
         {
-            if (meetingMode == MeetingMode.VirtualCall)
+            if (meetingMode == MeetingMode.OnlineMeeting)
             {
                 return new CaptureReadinessSnapshot(
                     LiveCaptureReadiness.Ready,
@@ -95,7 +95,7 @@ public sealed class LiveCaptureCapabilityService : ILiveCaptureCapabilityService
             // Virtual Call (the captured-remote-audio label mode) records remote audio via ScreenCaptureKit
             // and blocks until Screen Recording permission is granted; In Person records the mic via
             // AVAudioEngine and self-prompts for microphone access on first use.
-            if (meetingMode == MeetingMode.VirtualCall)
+            if (meetingMode == MeetingMode.OnlineMeeting)
             {
                 // Only Screen Recording is checked here. Microphone access is not checked, because
                 // that prompt appears when recording starts.

@@ -392,7 +392,7 @@ public sealed class LicenseService : ILicenseService
     private LicenseStatus BuildActivatedStatus(LicenseRecord record, DateTimeOffset? validatedAt, string message)
     {
         return new LicenseStatus(
-            LicenseState.Activated,
+            LicenseState.Licensed,
             TrialStartedUtc: null,
             TrialExpiresUtc: null,
             TrialDaysRemaining: 0,
@@ -445,7 +445,7 @@ public sealed class LicenseService : ILicenseService
         // shows as 1, so "0 days remaining" is never shown while the trial is active.
         var daysRemaining = (int)Math.Ceiling(remaining.TotalDays);
         return new LicenseStatus(
-            LicenseState.TrialActive,
+            LicenseState.Trial,
             TrialStartedUtc: trial.StartedUtc,
             TrialExpiresUtc: trial.ExpiresUtc,
             TrialDaysRemaining: daysRemaining,

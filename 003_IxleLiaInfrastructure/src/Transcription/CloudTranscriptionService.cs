@@ -53,7 +53,7 @@ public sealed class CloudTranscriptionService : IConfigurableTranscriptionServic
         return _provider switch
         {
             AiProviderKind.OpenAI => "Transcribing with OpenAI Whisper API...",
-            AiProviderKind.Gemini => "Transcribing with Gemini AI...",
+            AiProviderKind.Google => "Transcribing with Gemini AI...",
             _ => "Transcribing locally with Whisper..."
         };
     }
@@ -74,7 +74,7 @@ public sealed class CloudTranscriptionService : IConfigurableTranscriptionServic
 
         // Providers other than OpenAI and Gemini have no cloud path here, so they go local before
         // any request is built.
-        if (_provider != AiProviderKind.OpenAI && _provider != AiProviderKind.Gemini)
+        if (_provider != AiProviderKind.OpenAI && _provider != AiProviderKind.Google)
         {
             return await _localFallback.TranscribeAsync(audioFilePath, cancellationToken);
         }
@@ -86,7 +86,7 @@ public sealed class CloudTranscriptionService : IConfigurableTranscriptionServic
             return _provider switch
             {
                 AiProviderKind.OpenAI => await TranscribeWithOpenAiAsync(audioFilePath, cancellationToken),
-                AiProviderKind.Gemini => await TranscribeWithGeminiAsync(audioFilePath, cancellationToken),
+                AiProviderKind.Google => await TranscribeWithGeminiAsync(audioFilePath, cancellationToken),
                 _ => await _localFallback.TranscribeAsync(audioFilePath, cancellationToken)
             };
         }

@@ -95,8 +95,8 @@ public sealed class WhisperTranscriptionService : ITranscriptionService
 
     private static (GgmlType Type, string FileName) ModelFor(TranscriptionAccuracy accuracy) => accuracy switch
     {
-        TranscriptionAccuracy.Better => (GgmlType.Small, "ggml-small.bin"),
-        TranscriptionAccuracy.BestOffline => (GgmlType.LargeV3Turbo, "ggml-large-v3-turbo.bin"),
+        TranscriptionAccuracy.Balanced => (GgmlType.Small, "ggml-small.bin"),
+        TranscriptionAccuracy.High => (GgmlType.LargeV3Turbo, "ggml-large-v3-turbo.bin"),
         _ => (GgmlType.Base, "ggml-base.bin")
     };
 

@@ -20,10 +20,10 @@ public sealed record LicenseStatus(
     double TrialMinutesLimit = 0)
 {
     /// <summary>
-    /// Only Activated and Trial count as usable; any other LicenseState value, including ones added
+    /// Only Licensed and Trial count as usable; any other LicenseState value, including ones added
     /// later, yields false.
     /// </summary>
-    public bool IsUsable => State is LicenseState.Activated or LicenseState.Trial;
+    public bool IsUsable => State is LicenseState.Licensed or LicenseState.Trial;
 }
 
 public sealed record TrialRecord(

@@ -5,8 +5,8 @@ namespace IxleLia.Domain.Templates;
 /// </summary>
 public sealed record ReportTemplate(
     string Id,
-    string Name,
+    string DisplayName,
     string Description,
-    string SystemPromptOverride,
-    string MiniPromptDefault,
+    string SystemPrompt,
+    string Placeholder,
     bool IsBuiltIn);
