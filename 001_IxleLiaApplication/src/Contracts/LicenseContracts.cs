@@ -8,7 +8,7 @@ namespace IxleLia.Application.Contracts;
 
 public sealed record LicenseActivationRequest(string LicenseKey, string InstanceName);
 
-public sealed record LicenseActivationResult(bool Success, LicenseStatus Status, string? ErrorMessage);
+public sealed record LicenseActivationResult(bool Success, LicenseStatus Status, string? ErrorMessage = null);
 
 public interface ILicenseService
 {

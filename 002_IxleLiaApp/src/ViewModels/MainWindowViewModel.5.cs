@@ -231,8 +231,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 LicenseHeadline = L("LicHeadlineLicensed");
                 LicenseSubheadline = L("LicSubLicensed");
                 LicenseStatusText = status.Message ?? string.Empty;
-                LicenseCustomerLabel = !string.IsNullOrWhiteSpace(status.CustomerEmail)
-                    ? string.Format(L("LicActivatedFor"), status.CustomerEmail)
+                LicenseCustomerLabel = !string.IsNullOrWhiteSpace(status.LicenseCustomerEmail)
+                    ? string.Format(L("LicActivatedFor"), status.LicenseCustomerEmail)
                     : string.Empty;
                 TrialCountdownText = string.Empty;
                 break;
@@ -310,7 +310,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 status.TrialReportsUsed,
                 status.TrialReportsLimit,
                 (int)Math.Round(status.TrialMinutesUsed),
-                (int)Math.Round(status.TrialMinutesLimit))
+                (int)Math.Round(status.TrialMinuteLimit))
             : string.Empty;
         // These computed properties depend on several fields, so change notifications are raised
         // for them explicitly once all fields are set.

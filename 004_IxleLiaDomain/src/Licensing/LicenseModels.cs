@@ -8,8 +8,8 @@ public sealed record LicenseStatus(
     DateTimeOffset? TrialStartedUtc,
     DateTimeOffset? TrialExpiresUtc,
     int TrialDaysRemaining,
-    string? CustomerEmail,
-    string? CustomerName,
+    string? LicenseCustomerEmail,
+    string? LicenseCustomerName,
     string? OrderId,
     string? InstanceId,
     DateTimeOffset? LastValidatedUtc,
@@ -17,7 +17,7 @@ public sealed record LicenseStatus(
     int TrialReportsUsed = 0,
     int TrialReportsLimit = 0,
     double TrialMinutesUsed = 0,
-    double TrialMinutesLimit = 0)
+    double TrialMinuteLimit = 0)
 {
     /// <summary>
     /// Only Licensed and Trial count as usable; any other LicenseState value, including ones added
