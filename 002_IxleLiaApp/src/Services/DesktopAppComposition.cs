@@ -7,6 +7,7 @@
  */
 using IxleLia.Application.Pipelines;
 using IxleLia.Infrastructure.Audio;
+using IxleLia.Infrastructure.Http;
 using IxleLia.Infrastructure.Providers;
 using IxleLia.Infrastructure.Reports;
 using IxleLia.Infrastructure.Settings;
@@ -19,10 +20,7 @@ public static class DesktopAppComposition
     public static DesktopAppServices Create()
     {
         // This five-minute timeout applies to every service handed this shared client.
-        var httpClient = new HttpClient
-        {
-            Timeout = TimeSpan.FromMinutes(5),
-        };
+        var httpClient = ServiceBaseUrlHandler.CreateClient(TimeSpan.FromMinutes(5));
 
         var settingsStore = new JsonSettingsStore();
         var secretVault = new PlatformSecretVault();
@@ -35,22 +33,16 @@ public static class DesktopAppComposition
         var updateChecker = new IxleLia.Infrastructure.Updates.WebsiteUpdateChecker(httpClient);
         // Update downloads get their own client so their twenty-minute limit doesn't loosen the
         // shared one.
-        var updateDownloadClient = new HttpClient { Timeout = TimeSpan.FromMinutes(20) };
+        var updateDownloadClient = ServiceBaseUrlHandler.CreateClient(TimeSpan.FromMinutes(20));
         var updateInstaller = new IxleLia.Infrastructure.Updates.UpdateInstaller(updateDownloadClient);
         var meetingDetector = new IxleLia.Infrastructure.Audio.MeetingDetector();
 
-        var licenseHttpClient = new HttpClient
-        {
-            Timeout = TimeSpan.FromSeconds(15),
-        };
+        var licenseHttpClient = ServiceBaseUrlHandler.CreateClient(TimeSpan.FromSeconds(15));
         // Trial state lives in a license subfolder of the settings directory.
         var trialStateStore = new IxleLia.Infrastructure.Licensing.TrialStateStore(
             Path.Combine(AppDataPaths.GetSettingsDirectory(), "license"));
         var licenseClient = new IxleLia.Infrastructure.Licensing.LemonSqueezyLicenseClient(licenseHttpClient);
-        var trialHttpClient = new HttpClient
-        {
-            Timeout = TimeSpan.FromSeconds(6),
-        };
+        var trialHttpClient = ServiceBaseUrlHandler.CreateClient(TimeSpan.FromSeconds(6));
         var trialServerClient = new IxleLia.Infrastructure.Licensing.TrialServerClient(
             trialHttpClient,
             System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0");
@@ -65,7 +57,7 @@ public static class DesktopAppComposition
         var reportFormatExporter = new IxleLia.Infrastructure.Reports.ReportFormatExporter();
         var transcriptChatService = new IxleLia.Infrastructure.Providers.TranscriptChatService(httpClient);
 
-        var telemetryHttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
+        var telemetryHttpClient = ServiceBaseUrlHandler.CreateClient(TimeSpan.FromSeconds(8));
         // Telemetry reuses the same secret vault that licensing receives.
         var telemetryService = new IxleLia.Infrastructure.Telemetry.AnonymousTelemetryService(
             telemetryHttpClient, secretVault);
