@@ -256,9 +256,9 @@ public sealed class MeetingSummaryPipeline
             {
                 if (string.IsNullOrWhiteSpace(line))
                 {
-                    if (builder.Length > 0 && builder[^1] != '\n')
+                    if (builder.Length > 0 && (builder.Length < 2 || builder[^2] != '\n'))
                     {
-                        builder.AppendLine();
+                        builder.Append('\n');
                     }
 
                     continue;
