@@ -1,0 +1,42 @@
+/*
+ * Keeps AppSettings as one JSON file in the settings folder. A missing or unreadable file reads as
+ * nothing saved; saving replaces the whole file.
+ */
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using IxleLia.Application.Contracts;
+
+namespace IxleLia.Infrastructure.Settings;
+
+public sealed class JsonSettingsStore : ISettingsStore
+{
+    private static readonly JsonSerializerOptions SerializerOptions = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        WriteIndented = true,
+        Converters = { new JsonStringEnumConverter() },
+    };
+
+    private readonly string _filePath = Path.Combine(AppDataPaths.GetSettingsDirectory(), "settings.json");
+
+    public async Task<AppSettings?> LoadAsync(CancellationToken cancellationToken = default)
+    {
+        if (!File.Exists(_filePath)) return null;
+        try
+        {
+            await using var stream = File.OpenRead(_filePath);
+            return await JsonSerializer.DeserializeAsync<AppSettings>(stream, SerializerOptions, cancellationToken);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    public async Task SaveAsync(AppSettings settings, CancellationToken cancellationToken = default)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
+        await using var stream = File.Create(_filePath);
+        await JsonSerializer.SerializeAsync(stream, settings, SerializerOptions, cancellationToken);
+    }
+}
