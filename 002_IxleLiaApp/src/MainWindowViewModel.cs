@@ -5,25 +5,25 @@
  * raises change notifications, so bindings must use those properties, not the fields. The class
  * must stay partial for that generated code to compile into it.
  */
-using IxleLia.Application.Models;using CommunityToolkit.Mvvm.ComponentModel;namespace IxleLia.App.ViewModels;
+using CommunityToolkit.Mvvm.ComponentModel;namespace IxleLia.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
     /// <summary>
-    /// The four option selections start as a storage value paired with the label "-", so they are
-    /// non-null from construction.
+    /// The four option selections are assigned in the constructor, so they are non-null once it
+    /// returns.
     /// </summary>
     [ObservableProperty]
-    private SelectableOption selectedMeetingMode = new(MeetingMode.BossAndSubordinate.ToStorageValue(), "-");
+    private SelectableOption selectedMeetingMode;
 
     [ObservableProperty]
-    private SelectableOption selectedProvider = new("codex", "-");
+    private SelectableOption selectedProvider;
 
     [ObservableProperty]
-    private SelectableOption selectedReportLanguage = new(ReportLanguage.ZhTw.ToStorageValue(), "-");
+    private SelectableOption selectedReportLanguage;
 
     [ObservableProperty]
-    private SelectableOption selectedTranscriptionAccuracy = new(TranscriptionAccuracyLevel.Medium.ToStorageValue(), "-");
+    private SelectableOption selectedTranscriptionAccuracy;
 
     /// <summary>
     /// Without an initializer this stays null until assigned, as does the model selection below.
@@ -34,41 +34,17 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     private ModelOption selectedModel;
 
-    [ObservableProperty]
-    private string customModelId;
-
     /// <summary>
     /// Starts at 0, the first tab.
     /// </summary>
     [ObservableProperty]
     private int reportsTabIndex;
 
-    [ObservableProperty]
-    private string reportSearch;
-
-    [ObservableProperty]
-    private string topic;
-
-    [ObservableProperty]
-    private string miniPrompt;
-
-    [ObservableProperty]
-    private string meetingNotes;
-
-    [ObservableProperty]
-    private string apiKey;
-
     /// <summary>
     /// Defaults to false.
     /// </summary>
     [ObservableProperty]
     private bool isApiKeyRevealed;
-
-    [ObservableProperty]
-    private string transcriptFilePath;
-
-    [ObservableProperty]
-    private string transcriptText;
 
     [ObservableProperty]
     private string outputDirectory;
@@ -113,16 +89,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private string lastAudioFilePath;
 
     /// <summary>
-    /// Defaults to false, with the title and message strings null until assigned.
+    /// Defaults to false; the title and message strings start empty.
     /// </summary>
     [ObservableProperty]
     private bool hasApiError;
-
-    [ObservableProperty]
-    private string apiErrorTitle;
-
-    [ObservableProperty]
-    private string apiErrorMessage;
 
     /// <summary>
     /// Starts at 0.

@@ -32,7 +32,7 @@ public interface ILiveCaptureCapabilityService
 public sealed record AudioCaptureProgress(double Level, TimeSpan Elapsed, string Status);
 
 /// <summary>The primary recording and, when one was captured, the microphone sidecar.</summary>
-public sealed record RecordingOutput(string PrimaryFilePath, string? MicFilePath);
+public sealed record RecordingOutput(string PrimaryFilePath, string? MicrophoneFilePath);
 
 public interface IAudioRecordingService
 {

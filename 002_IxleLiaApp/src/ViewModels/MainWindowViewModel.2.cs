@@ -284,7 +284,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     private Task<TranscriptionResult> TranscribeSmartAsync(
-        string audioFilePath, CancellationToken cancellationToken)
+        string audioFilePath, CancellationToken cancellationToken = default)
     {
         _lastDownloadMilestone = -1;   // fresh per-transcription tally
         // Accuracy and the cloud flag are pushed into the service before every run, so a changed

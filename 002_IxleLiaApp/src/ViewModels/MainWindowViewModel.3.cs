@@ -167,6 +167,9 @@ public sealed partial class MainWindowViewModel
         catch { return false; }
     }
 
+    [DllImport("libc", EntryPoint = "kill", SetLastError = true)]
+    private static extern int LibcKill(int pid, int signal);
+
     /// <summary>
     /// Command entry point that always starts from the beginning of the selected file.
     /// </summary>
@@ -947,7 +950,7 @@ public sealed partial class MainWindowViewModel
 
             // The mode and trimmed title go to the recording service. The status switches to
             // Recording only after this await succeeds, so a failed start never shows it.
-            await _audioRecordingService.StartAsync(SelectedMeetingMode.Value, Topic.Trim(), progress);
+            await _audioRecordingService.StartAsync((MeetingMode)SelectedMeetingMode.Value, Topic.Trim(), progress);
             RecordingStatusText = L("StatusRecording");
         }
         catch (Exception ex)
@@ -1002,7 +1005,7 @@ public sealed partial class MainWindowViewModel
 
         // The overlay is shown before the try, so even a failure while stopping capture runs
         // through the finally block, which hides it.
-        InitializeGenerationOverlay(showAnalysis: true);
+        InitializeGenerationOverlay(forAutoPipeline: true);
         IsGeneratingReport = true;
         UpdateGenerationStage("capture", false);
 

@@ -199,10 +199,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 SelectedTemplate?.Id ?? "general",
                 SelectedTemplate?.Template.SystemPrompt ?? string.Empty,
                 SelectedReportLanguage.Value as string ?? "",
-                ModelId: EffectiveModelId(),
-                MeetingNotes: MeetingNotes.Trim());
+                ModelOverride: EffectiveModelId(),
+                UserNotes: MeetingNotes.Trim());
 
-            var result = await _meetingSummaryPipeline.RunAsync(new MeetingProcessingRequest(context, ApiKey.Trim()), progress);
+            var result = await _meetingSummaryPipeline.RunAsync(new MeetingProcessingRequest(context, ApiKey.Trim()), progress, CancellationToken.None);
 
             GeneratedReportPath = result.OutputFilePath;
             // The cost suffix only appears for a positive estimate, to four decimals: 0.01234
@@ -342,7 +342,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 AudioFilePath: audioFilePath ?? LastAudioFilePath,
                 TranscriptFilePath: context.TranscriptFilePath,
                 ChunkCount: result.ChunkCount,
-                CharsProcessed: context.TranscriptText.Length,
+                TranscriptCharCount: context.TranscriptText.Length,
                 EstimatedInputTokens: result.CostInfo.EstimatedInputTokens,
                 EstimatedOutputTokens: result.CostInfo.EstimatedOutputTokens,
                 EstimatedCostUsd: result.CostInfo.EstimatedCostUsd,
@@ -472,7 +472,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (File.Exists(transcription.TranscriptFilePath))
             {
                 // A transcript copy is only made when the transcription produced a file on disk.
-                await CopyFileToOutputAsync(transcription.TranscriptFilePath, showStatus: true);
+                await CopyFileToOutputAsync(transcription.TranscriptFilePath, overwrite: true);
             }
 
             LoadingMessage = L("StatusGeneratingReport");
@@ -596,7 +596,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             SelectedLanguage?.Code ?? "en",
             SelectedReportLanguage?.Value as string ?? "",
             string.Join(",", LanguageToggles.Where(t => t.IsEnabled).Select(t => t.Language.Code)),
-            PreferredModelsCsv: SerializePreferredModels(),
+            PreferredModels: SerializePreferredModels(),
             TranscriptionAccuracy: SelectedTranscriptionAccuracy?.Value as string ?? "Fast",
             MeetingDetectionEnabled: MeetingDetectionEnabled,
             CloudTranscriptionEnabled: CloudTranscriptionEnabled);

@@ -628,8 +628,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 string.Empty,
                 Path.GetDirectoryName(SelectedReportFilePath) ?? OutputDirectory,
                 AiProviderKind.Anthropic,
-                TranscriptPath: entry?.TranscriptFilePath,
-                OutputDirectory: string.Empty,
+                TranscriptFilePath: entry?.TranscriptFilePath ?? string.Empty,
+                TranscriptText: string.Empty,
                 TemplateId: SelectedTemplate?.Id ?? "general",
                 string.Empty);
 
@@ -669,14 +669,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Built synchronously and wrapped in a completed task; the language is always "en".
         return Task.FromResult(new MeetingReport(
-            Language: "en",
+            ReportLanguage: "en",
             Summary: SelectedReportSummary,
-            Topics: SelectedReportTopics.ToArray(),
+            MainTopics: SelectedReportTopics.ToArray(),
             Decisions: SelectedReportDecisions.ToArray(),
-            Actions: actions,
-            Risks: SelectedReportRisks.ToArray(),
-            FollowUps: SelectedReportFollowUps.ToArray(),
-            Confidence: SelectedReportConfidence.ToArray()));
+            ActionItems: actions,
+            RisksAndOpenQuestions: SelectedReportRisks.ToArray(),
+            FollowUpTopics: SelectedReportFollowUps.ToArray(),
+            ConfidenceNotes: SelectedReportConfidence.ToArray()));
     }
 
     [RelayCommand]

@@ -10,7 +10,6 @@ using System.Net.Http;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using IxleLia.Domain.LibraryEntities;
 
 namespace IxleLia.App.ViewModels;
 
@@ -26,33 +25,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     private bool showCostLogDeleteConfirm;
 
-    /// <summary>
-    /// Holds the id of the cost-log entry awaiting confirmation; as a string field it is null until
-    /// first assigned.
-    /// </summary>
-    [ObservableProperty]
-    private string pendingCostLogDeleteId;
-
-    [ObservableProperty]
-    private string pendingCostLogDeleteTopic;
-
     [ObservableProperty]
     private bool showGeneratePopup;
 
     [ObservableProperty]
     private bool showLoadingOverlay;
-
-    [ObservableProperty]
-    private string loadingMessage;
-
-    [ObservableProperty]
-    private string openAiKeyInput;
-
-    [ObservableProperty]
-    private string claudeKeyInput;
-
-    [ObservableProperty]
-    private string geminiKeyInput;
 
     [ObservableProperty]
     private bool hasStoredOpenAiKey;
@@ -99,30 +76,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     [ObservableProperty]
     private bool isLicenseBusy;
-
-    [ObservableProperty]
-    private string licenseStatusText;
-
-    [ObservableProperty]
-    private string licenseHeadline;
-
-    [ObservableProperty]
-    private string licenseSubheadline;
-
-    [ObservableProperty]
-    private string licenseCustomerLabel;
-
-    [ObservableProperty]
-    private string trialCountdownText;
-
-    [ObservableProperty]
-    private string trialUsageDetail;
-
-    [ObservableProperty]
-    private string licenseKeyInput;
-
-    [ObservableProperty]
-    private string licenseError;
 
     /// <summary>
     /// ShowLicenseError is a separate flag from LicenseError, so the error text and its visibility

@@ -3,18 +3,15 @@
  * properties, starting or stopping meeting detection, switching culture and saving settings
  * through PersistSettingsAsync. Model choice is kept per provider in _preferredModels, and
  * _suppressModelEvents is set around code-driven edits so that the model and custom-id handlers
- * don't trigger each other. Commands cover clearing a custom model, update checks, the
- * detected-meeting and error banners, and meeting-mode selection. The fields at the top hold
- * trial, template picker, custom template, transcript chat and export state for the view.
+ * don't trigger each other. The fields at the top hold trial, template picker, custom template,
+ * transcript chat and export state for the view.
  */
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using IxleLia.App.Localization;
 using IxleLia.App.Services;
-using IxleLia.Application.Meetings;
 using IxleLia.Domain.Meetings;
-using IxleLia.Infrastructure.Settings;
 
 namespace IxleLia.App.ViewModels;
 
@@ -362,132 +359,5 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     partial void OnPendingTemplateChanged(TemplateOptionViewModel? value)
     {
         UpdateTemplateSelectionStates();
-    }
-
-    [RelayCommand]
-    private void ClearCustomModel()
-    {
-        if (SelectedProvider is null)
-        {
-            return;
-        }
-
-        // The flag covers the whole block, so neither the CustomModelId nor the SelectedModel
-        // assignment triggers its handler's save, and a single save runs at the end. A provider
-        // with no presets gets a placeholder option with an empty id and the localized
-        // "UsesDefaultModel" label.
-        _suppressModelEvents = true;
-        CustomModelId = string.Empty;
-        _preferredModels[(AiProviderKind)SelectedProvider.Value] = string.Empty;
-        var presets = GetPresetModelsForProvider((AiProviderKind)SelectedProvider.Value);
-        SelectedModel = presets.FirstOrDefault() ??
-            new ModelOption(string.Empty, Strings.Get("UsesDefaultModel"));
-        _suppressModelEvents = false;
-        PersistSettingsAsync();
-    }
-
-    [RelayCommand]
-    private void ToggleApiKeyVisibility()
-    {
-        IsApiKeyVisible = !IsApiKeyVisible;
-    }
-
-    [RelayCommand]
-    private void DismissUpdate()
-    {
-        UpdateAvailable = false;
-    }
-
-    [RelayCommand]
-    private async Task CheckForUpdatesAsync()
-    {
-        try
-        {
-            var info = await _versionService.CheckForUpdatesAsync().ConfigureAwait(false);
-            // A null result means no update, which hides the banner and empties the version text.
-            UpdateAvailable = info is not null;
-            UpdateAvailableVersion = info?.LatestVersion ?? string.Empty;
-            if (info is not null)
-            {
-                UpdateUrl = info.UpdateUrl;
-                var notes = info.ReleaseNotes;
-                // For example, 450 characters of notes become their first 300 plus an ellipsis.
-                if (notes.Length > 300)
-                {
-                    notes = notes[..300] + "…";
-                }
-                UpdateReleaseNotes = notes;
-            }
-            else
-            {
-                UpdateReleaseNotes = string.Empty;
-            }
-        }
-        catch
-        {
-            // Ignore — banner simply won't appear.
-        }
-    }
-
-    [RelayCommand]
-    private async Task OpenUpdatePageAsync()
-    {
-        // A blank URL makes this a no-op.
-        if (!string.IsNullOrWhiteSpace(UpdateUrl))
-        {
-            await GitHubReleaseService.OpenReleasePageAsync(UpdateUrl).ConfigureAwait(false);
-        }
-    }
-
-    [RelayCommand]
-    private async Task StartDetectedMeetingRecordingAsync()
-    {
-        ShowMeetingDetectedBanner = false;
-
-        // Desktop audio is forced only when a detector exists; otherwise the current mode is kept.
-        // If no option carries that tag, the selection becomes null.
-        if (_meetingDetector is not null)
-        {
-            SelectedMeetingMode = MeetingModes.FirstOrDefault(option => option.Tag == IxleLia.Application.Meetings.CaptureMeetingMode.DesktopAudio.ToString());
-        }
-
-        await StartRecordingAsync();
-    }
-
-    [RelayCommand]
-    private void DismissMeetingBanner()
-    {
-        ShowMeetingDetectedBanner = false;
-        // Also hides the auto-record countdown along with the banner.
-        ShowAutoRecordCountdown = false;
-    }
-
-    [RelayCommand]
-    private void DismissApiError()
-    {
-        HasApiError = false;
-        ApiErrorMessage = string.Empty;
-    }
-
-    [RelayCommand]
-    private void DismissErrorBanner()
-    {
-        StatusMessage = string.Empty;
-        // HasStatus is derived from StatusMessage, so it is raised by hand.
-        OnPropertyChanged(nameof(HasStatus));
-    }
-
-    [RelayCommand]
-    private async Task SelectMeetingModeAsync(SelectableOption? option)
-    {
-        // The mode is locked while recording. The selection handler itself does not save, so this
-        // command saves afterwards.
-        if (option is null || IsRecording)
-        {
-            return;
-        }
-
-        SelectedMeetingMode = option;
-        await PersistSettingsAsync();
     }
 }

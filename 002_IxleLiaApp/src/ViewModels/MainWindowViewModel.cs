@@ -23,7 +23,68 @@ namespace IxleLia.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
+    private const string DownloadPageUrl = IxleLia.Infrastructure.ProductEndpoints.DownloadPage;
+    private const string PurchaseUrl = IxleLia.Infrastructure.ProductEndpoints.PurchasePage;
+
+    /// <summary>Chat question behind the "draft follow-up email" action.</summary>
+    private const string FollowUpEmailPrompt =
+        "Draft a short follow-up email to the meeting participants. Thank them, sum up the decisions, " +
+        "list the action items with their owners and due dates where the transcript names them, and " +
+        "close with the next steps. Reply with the email text only.";
+
+    /// <summary>Chat question behind the "identify speakers" action.</summary>
+    private const string IdentifySpeakersPrompt =
+        "Identify the speakers in this transcript. For each one give a name or role if the transcript " +
+        "reveals it (otherwise Speaker 1, Speaker 2, ...) and a short note on what they said.";
+
+    private readonly ISettingsStore _settingsStore;
+    private readonly ISecretVault _secretVault;
+    private readonly ILiveCaptureCapabilityService _liveCaptureCapabilityService;
+    private readonly MeetingSummaryPipeline _meetingSummaryPipeline;
+    private readonly IAudioRecordingService _audioRecordingService;
+    private readonly IConfigurableTranscriptionService _transcriptionService;
+    private readonly IReportLogStore _reportLogStore;
+    private readonly IUpdateChecker _updateChecker;
+    private readonly ILicenseService _licenseService;
+    private readonly ITemplateStore _templateStore;
+    private readonly IReportFormatExporter _reportFormatExporter;
+    private readonly ITranscriptChatService _transcriptChatService;
+    private readonly ITelemetryService _telemetryService;
+    private readonly IMeetingDetector? _meetingDetector;
+    private readonly IUpdateInstaller? _updateInstaller;
+
+    // Guards set around code-driven edits so their change handlers neither save nor echo.
+    private bool _suppressModelEvents;
+    private bool _suppressLanguagePersist;
+    // Set from the capture snapshot: Ready or PermissionRequired allow a start.
+    private bool _captureStartAllowed;
+    private UpdateArtifact? _updateArtifact;
+    private IxleLia.Domain.Licensing.LicenseStatus? _lastLicenseStatus;
+    private AudioRecordingViewModel? _pendingAudioForReport;
+
+    // Waveform animation state, driven by the 33 ms timer.
+    private DispatcherTimer? _waveformTimer;
+    private double _currentAudioLevel;
+    private double _displayLevel;
+    private double _activity;
+    private long _pulseFrame;
+
+    // Playback state: the player process, its UI clock and the temporary slice used for seeks.
+    private System.Diagnostics.Process? _audioPlayerProcess;
+    private DispatcherTimer? _audioPlaybackTimer;
+    private DateTime _audioPlaybackStartTime;
+    private DateTime? _audioPausedAt;
+    private double _audioElapsedAtStartSec;
+    private double _audioTotalDurationSec;
+    private string? _audioTempSlicePath;
+
+    /// <summary>True while the player process is stopped by a pause signal.</summary>
+    public bool IsPaused => _audioPausedAt is not null;
+
     private double[] _barHeights = Array.Empty<double>();
+
+    /// <summary>The screen shown; the Is*Screen flags follow it.</summary>
+    [ObservableProperty] private AppScreen currentScreen;
 
     /// <summary>
     /// BuildMeetingModes fills this in the constructor, and the first entry is the default meeting
@@ -157,15 +218,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private string licenseKeyInput = string.Empty;
     [ObservableProperty] private string licenseError = string.Empty;
 
-    [ObservableProperty] private string customTemplateName = string.Empty;
-    [ObservableProperty] private string customTemplateDescription = string.Empty;
-    [ObservableProperty] private string customTemplatePrompt = string.Empty;
-
-    [ObservableProperty] private string chatInput = string.Empty;
-    [ObservableProperty] private string chatError = string.Empty;
-
-    [ObservableProperty] private string exportStatusMessage = string.Empty;
-
     public MainWindowViewModel(
         ISettingsStore settingsStore,
         ISecretVault secretVault,
@@ -222,8 +274,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         LanguageToggles = LocalizationManager.Languages.Select(l => new LanguageToggleViewModel(
             l,
             enabled: true,
-            isLocked: l.Code == "en",
-            onEnabledChanged: OnLanguageTogglesChanged)).ToList();
+            locked: l.Code == "en",
+            onChanged: OnLanguageTogglesChanged)).ToList();
         AvailableLanguages = new ObservableCollection<LanguageOption>(Languages);
         // Uses the language matching the current UI culture code, or the first language when none
         // matches.
@@ -338,7 +390,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 ModelOptions.Add(option);
             }
 
-            var customOption = new ModelOption(L("CustomModelOption"), string.Empty, isCustom: true, subtitle: L("CustomModelSubtitle"));
+            var customOption = new ModelOption(L("CustomModelOption"), string.Empty, IsCustom: true, Subtitle: L("CustomModelSubtitle"));
             ModelOptions.Add(customOption);
 
             var preferred = _preferredModels.TryGetValue(provider, out var idText) ? idText : null;
