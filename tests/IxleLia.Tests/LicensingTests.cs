@@ -10,7 +10,7 @@ using Xunit;
 
 namespace IxleLia.Tests;
 
-[Collection("ServiceBaseUrl")]
+[Collection(EnvironmentCollection.Name)]
 public class LicensingTests : IDisposable
 {
     private static readonly DateTimeOffset T0 = new(2026, 3, 2, 9, 0, 0, TimeSpan.Zero);

@@ -8,7 +8,7 @@ using Listener = IxleLia.Tests.LicensingTests.Listener;
 
 namespace IxleLia.Tests;
 
-[Collection("ServiceBaseUrl")]
+[Collection(EnvironmentCollection.Name)]
 public class UpdatesTelemetryTests
 {
     private static string Feed(string version) => JsonSerializer.Serialize(new
