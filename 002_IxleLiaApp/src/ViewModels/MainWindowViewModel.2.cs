@@ -36,6 +36,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var settings = await _settingsStore.LoadAsync(CancellationToken.None);
         if (settings is not null)
         {
+            _restoringSettings = true;
             ParsePreferredModels(settings.PreferredModels);
             ApplyEnabledLanguages(settings.EnabledLanguages);
 
@@ -59,6 +60,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The model list is filled only after the provider has been restored, so it matches
             // the saved provider.
             PopulateModelsForProvider((AiProviderKind)SelectedProvider.Value);
+            _restoringSettings = false;
         }
 
         Topic                 = string.Empty;

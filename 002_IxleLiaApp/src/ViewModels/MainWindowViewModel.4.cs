@@ -583,6 +583,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task PersistSettingsAsync()
     {
+        if (_restoringSettings) return;
         // The output folder is ensured before saving so the stored path points at an existing
         // folder.
         EnsureOutputDirectory();

@@ -77,7 +77,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private static string GetDefaultOutputDirectory()
     {
-        var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
         return Path.Combine(documents, "IxleLia", "Reports");
     }
 

@@ -56,6 +56,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     // Guards set around code-driven edits so their change handlers neither save nor echo.
     private bool _suppressModelEvents;
     private bool _suppressLanguagePersist;
+    // Set while InitializeAsync restores the saved settings, so the change handlers it sets off
+    // save nothing (a half-restored state, in overlapping writes) over the file being read.
+    private bool _restoringSettings;
     // Set from the capture snapshot: Ready or PermissionRequired allow a start.
     private bool _captureStartAllowed;
     private UpdateArtifact? _updateArtifact;
