@@ -6,7 +6,7 @@ namespace IxleLia.Infrastructure.Settings;
 
 public static class AppDataPaths
 {
-    /// <summary>Not created here; each store creates its folder when it first writes.</summary>
+    /// <summary>The application-data folder is created when missing; each store creates its own folder when it first writes.</summary>
     public static string GetSettingsDirectory() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxleLia");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "IxleLia");
 }
