@@ -242,6 +242,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // Auto-navigate to the new report's detail page.
             try
             {
+                CurrentScreen = AppScreen.Reports;
                 ReportsTabIndex = 0; // Always show the Reports list tab
                 var newReport = Reports.FirstOrDefault(r =>
                     string.Equals(r.FilePath, result.OutputFilePath, StringComparison.Ordinal));
