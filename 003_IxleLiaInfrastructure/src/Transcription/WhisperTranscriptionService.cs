@@ -1,6 +1,7 @@
 using System.Text;
 using IxleLia.Application.Contracts;
 using IxleLia.Domain.Transcript;
+using IxleLia.Infrastructure.Http;
 using Whisper.net;
 using Whisper.net.Ggml;
 
@@ -132,7 +133,7 @@ public sealed class WhisperTranscriptionService : ITranscriptionService
                 // Downloading to a .partial file and moving it only when complete means a
                 // cancelled or failed download never leaves a truncated model at the final path.
                 var tempPath = _modelPath + ".partial";
-                await using (var modelStream = await WhisperGgmlDownloader.Default.GetGgmlModelAsync(ggmlType, QuantizationType.NoQuantization, cancellationToken))
+                await using (var modelStream = await new WhisperGgmlDownloader(ServiceBaseUrlHandler.CreateClient(TimeSpan.FromHours(1))).GetGgmlModelAsync(ggmlType, QuantizationType.NoQuantization, cancellationToken))
                 await using (var fileWriter = File.Create(tempPath))
                 {
                     // Total is -1 when the stream cannot report its length; progress handlers must
