@@ -1,6 +1,7 @@
 /*
  * Keeps AppSettings as one JSON file in the settings folder. A missing or unreadable file reads as
- * nothing saved; saving replaces the whole file.
+ * nothing saved; saving replaces the whole file. The view model's change handlers save without
+ * waiting for each other, so saves run one at a time.
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -18,6 +19,7 @@ public sealed class JsonSettingsStore : ISettingsStore
     };
 
     private readonly string _filePath = Path.Combine(AppDataPaths.GetSettingsDirectory(), "settings.json");
+    private readonly SemaphoreSlim _saveLock = new(1, 1);
 
     public async Task<AppSettings?> LoadAsync(CancellationToken cancellationToken = default)
     {
@@ -35,8 +37,16 @@ public sealed class JsonSettingsStore : ISettingsStore
 
     public async Task SaveAsync(AppSettings settings, CancellationToken cancellationToken = default)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-        await using var stream = File.Create(_filePath);
-        await JsonSerializer.SerializeAsync(stream, settings, SerializerOptions, cancellationToken);
+        await _saveLock.WaitAsync(cancellationToken);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
+            await using var stream = File.Create(_filePath);
+            await JsonSerializer.SerializeAsync(stream, settings, SerializerOptions, cancellationToken);
+        }
+        finally
+        {
+            _saveLock.Release();
+        }
     }
 }
