@@ -350,9 +350,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             {
                 LicenseError = result.ErrorMessage ?? "Activation failed.";
                 ShowLicenseError = true;
-                // Even on failure the returned status is applied, so the UI reflects whatever
-                // state the service now reports.
-                ApplyLicenseStatus(result.Status);
+                // A refused key changes nothing on this machine, so the state the service still
+                // holds is applied (a running trial stays a trial, not the result's Unlicensed).
+                ApplyLicenseStatus(await _licenseService.GetStatusAsync(CancellationToken.None));
                 return;
             }
 
