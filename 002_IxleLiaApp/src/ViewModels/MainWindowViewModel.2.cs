@@ -258,8 +258,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // meeting app.
         SelectedMeetingMode = FindOption(MeetingModes, MeetingMode.OnlineMeeting);
         // Going home first persists settings and clears the form, but ShowHomeAsync returns early
-        // when navigation is blocked; recording still starts afterwards.
+        // when navigation is blocked; recording still starts afterwards, titled after the app,
+        // since a recording needs a title and the cleared form has none.
         await ShowHomeAsync();
+        Topic = MeetingDetectedApp;
         await StartRecording();
     }
 
