@@ -2,6 +2,8 @@
  * Runs the program's view model as the program joins it: DesktopAppComposition builds the services
  * with the user's folders in a temporary directory and IXLELIA_SERVICE_BASE_URL pointing at a
  * loopback server the test runs, and MainWindowViewModel gets them as App.axaml.cs hands them on.
+ * An xdg-open on PATH records what the program opens (Opened) instead of starting a browser. The
+ * capture check may be given: Linux's reports Unsupported, so the recording jobs pass ReadyCapture.
  * Tests using it are [AvaloniaFact]s in EnvironmentCollection.
  */
 using Avalonia;
@@ -9,6 +11,8 @@ using Avalonia.Headless;
 using Avalonia.Threading;
 using IxleLia.App.Services;
 using IxleLia.App.ViewModels;
+using IxleLia.Application.Contracts;
+using IxleLia.Domain.Meetings;
 using IxleLia.Infrastructure.Http;
 
 [assembly: AvaloniaTestApplication(typeof(IxleLia.Tests.TestAppBuilder))]
@@ -23,10 +27,10 @@ public static class TestAppBuilder
 
 public sealed class AppHarness : IDisposable
 {
-    private static readonly string[] FolderVariables = { "HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "XDG_DOCUMENTS_DIR" };
+    private static readonly string[] FolderVariables = { "HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "XDG_DOCUMENTS_DIR", "PATH", "GENERATIVE_RAY_AUDIO_HELPER_PATH" };
     private readonly Dictionary<string, string?> _saved = new();
 
-    private AppHarness(Func<LoopbackRequest, LoopbackResponse> respond, string? home)
+    private AppHarness(Func<LoopbackRequest, LoopbackResponse> respond, string? home, ILiveCaptureCapabilityService? captureCheck)
     {
         Home = home ?? Directory.CreateTempSubdirectory("ixlelia-").FullName;
         Server = new LoopbackServer(respond);
@@ -40,11 +44,14 @@ public sealed class AppHarness : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
         Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(Home, "Documents"));
         Environment.SetEnvironmentVariable(ServiceBaseUrlHandler.VariableName, Server.BaseUrl);
+        var bin = Directory.CreateDirectory(Path.Combine(Home, "bin")).FullName;
+        WriteScript(Path.Combine(bin, "xdg-open"), $"echo \"$1\" >> '{Path.Combine(Home, "opened.log")}'");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + _saved["PATH"]);
         Services = DesktopAppComposition.Create();
         ViewModel = new MainWindowViewModel(
             Services.SettingsStore,
             Services.SecretVault,
-            Services.LiveCaptureCapabilityService,
+            captureCheck ?? Services.LiveCaptureCapabilityService,
             Services.MeetingSummaryPipeline,
             Services.AudioRecordingService,
             Services.TranscriptionService,
@@ -64,10 +71,17 @@ public sealed class AppHarness : IDisposable
     public DesktopAppServices Services { get; }
     public MainWindowViewModel ViewModel { get; }
 
+    /// <summary>What the program asked xdg-open to open, in order.</summary>
+    public string[] Opened => File.Exists(Path.Combine(Home, "opened.log")) ? File.ReadAllLines(Path.Combine(Home, "opened.log")) : [];
+
+    /// <summary>The capture check of a platform where capture can start.</summary>
+    public static ILiveCaptureCapabilityService ReadyCapture { get; } = new ReadyCaptureCheck();
+
     /// <summary>Starts the view model on a fresh (or the given) home folder, as the program does at start.</summary>
-    public static async Task<AppHarness> StartAsync(Func<LoopbackRequest, LoopbackResponse>? respond = null, string? home = null)
+    public static async Task<AppHarness> StartAsync(
+        Func<LoopbackRequest, LoopbackResponse>? respond = null, string? home = null, ILiveCaptureCapabilityService? captureCheck = null)
     {
-        var harness = new AppHarness(respond ?? (_ => LoopbackResponse.Json("{\"error\":\"not here\"}", 404)), home);
+        var harness = new AppHarness(respond ?? (_ => LoopbackResponse.Json("{\"error\":\"not here\"}", 404)), home, captureCheck);
         await harness.ViewModel.InitializeAsync();
         await harness.SettleAsync();
         return harness;
@@ -95,13 +109,30 @@ public sealed class AppHarness : IDisposable
         }
     }
 
+    /// <summary>Writes an executable /bin/sh script and returns its path.</summary>
+    public static string WriteScript(string path, string body)
+    {
+        File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return path;
+    }
+
     public void Dispose()
     {
         ViewModel.ShutdownChildren();
+        Services.MeetingDetector.Stop();
         Server.Dispose();
         foreach (var (name, value) in _saved)
         {
             Environment.SetEnvironmentVariable(name, value);
         }
+    }
+
+    private sealed class ReadyCaptureCheck : ILiveCaptureCapabilityService
+    {
+        public CaptureReadinessSnapshot GetSnapshot(MeetingMode meetingMode) =>
+            new(LiveCaptureReadiness.Ready, "Capture", string.Empty, string.Empty, true, true);
+
+        public bool RequestPermission() => true;
     }
 }
