@@ -406,7 +406,7 @@ public sealed class ExternalProcessAudioRecordingService : IAudioRecordingServic
 
         public async Task PumpOutputAsync(CancellationToken cancellationToken)
         {
-            while (!cancellationToken.IsCancellationRequested && !_process.HasExited)
+            while (!cancellationToken.IsCancellationRequested)
             {
                 var line = await _process.StandardOutput.ReadLineAsync(cancellationToken);
                 if (line is null)
