@@ -231,9 +231,18 @@ def fill(schema, name, source, speaker=None, sentence=None):
 
 
 def chat_answer(system, turns):
-    """Transcript sentences sharing words with the last user turn, in transcript order."""
+    """Transcript sentences sharing words with the last user turn, in transcript order; for a
+    question about the speakers, each named speaker with their first sentence."""
     question = next((t for r, t in reversed(turns) if r == "user"), "")
     transcript = system.split("Transcript:\n", 1)[1] if "Transcript:\n" in system else system
+    if "speaker" in question.lower():
+        # Each named speaker with the first thing they said.
+        firsts = {}
+        for speaker, text in sentences_of(transcript):
+            if speaker:
+                firsts.setdefault(speaker, text)
+        if firsts:
+            return "Speakers in the transcript:\n" + "\n".join(f"- {name}: said \"{text}\"" for name, text in firsts.items())
     wanted = set(map(stem, words_of(question)))
     scored, seen = [], set()
     for index, (speaker, text) in enumerate(sentences_of(transcript)):
