@@ -1217,6 +1217,11 @@ public sealed partial class MainWindowViewModel
 
             EnsureOutputDirectory();
             var destPath = Path.Combine(OutputDirectory, Path.GetFileName(sourceFilePath));
+            if (Path.GetFullPath(sourceFilePath) == Path.GetFullPath(destPath))
+            {
+                // The file already is in the output directory; copying it onto itself would delete it.
+                return destPath;
+            }
 
             // With overwrite set, an existing destination is deleted first. Without it,
             // File.Create truncates the existing file anyway.
