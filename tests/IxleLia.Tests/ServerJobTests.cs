@@ -164,6 +164,7 @@ public class ServerJobTests
         Assert.Equal(Path.ChangeExtension(wav, ".md"), vm.SelectedReportFilePath);
         Assert.Contains("Agenda: travel budget", app.Server.Requests.Single(r => r.Path == "/v1/chat/completions").BodyText);
         Assert.Contains("I will send the numbers on Friday.", File.ReadAllText(Path.ChangeExtension(wav, ".transcript.txt")));
+        Assert.Equal("1 reports · 1 recordings", vm.ReportsSummary);
     }
 
     [AvaloniaFact]

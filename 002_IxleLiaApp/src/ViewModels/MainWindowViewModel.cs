@@ -601,10 +601,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         : "Microphone";
 
     /// <summary>
-    /// Counts stand-alone reports plus recordings that have a report. With 3 reports and 5
-    /// recordings, 2 of them with reports, the total is 5.
+    /// Counts the listed reports. A recording's report is listed among them too, so it is not
+    /// counted a second time.
     /// </summary>
-    public int TotalReportCount => Reports.Count + AudioRecordings.Count(a => a.HasReport);
+    public int TotalReportCount => Reports.Count;
 
     public string HomeReportsText => HasAnything
         ? $"{TotalReportCount} report(s), {AudioRecordings.Count} recording(s) available."
