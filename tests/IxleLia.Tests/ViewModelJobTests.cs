@@ -179,6 +179,10 @@ public class ViewModelJobTests
             vm.StopAudioPlaybackCommand.Execute(null);
             Assert.Equal((false, "0:00"), (vm.IsPlayingAudio, vm.AudioElapsedText));
             await app.WaitUntilAsync(() => Players().Count == 0);
+
+            vm.PlayRecordingCommand.Execute(Assert.Single(vm.AudioRecordings));
+            Assert.True(vm.IsPlayingAudio);
+            await app.WaitUntilAsync(() => !vm.IsPlayingAudio && vm.AudioElapsedText == "0:00");
         }
         finally
         {

@@ -553,11 +553,13 @@ public sealed partial class MainWindowViewModel
             return;
         }
 
-        // Watch for the player process ending on its own.
+        // Watch for the player process ending on its own. A player the program ended itself (stop,
+        // seek, speed change) is no longer the current one by then, so its end changes nothing.
         var thisProcess = _audioPlayerProcess;
         _ = Task.Run(async () =>
         {
             try { await thisProcess.WaitForExitAsync(); } catch { }
+            Dispatcher.UIThread.Post(() => { if (thisProcess is not null && _audioPlayerProcess == thisProcess) StopAudioPlayback(); });
         });
     }
 
