@@ -4,6 +4,8 @@
  * idle and nothing reported, logged or charged.
  */
 using Avalonia.Headless.XUnit;
+using IxleLia.Application.Contracts;
+using IxleLia.Domain.Meetings;
 
 namespace IxleLia.Tests;
 
@@ -91,5 +93,14 @@ public class ServerErrorPathTests
         Assert.Contains("disk full", vm.ApiErrorMessage);
         Assert.False(vm.IsRecording || vm.IsBusy || vm.IsGeneratingReport);
         Assert.Empty(vm.AudioRecordings);
+
+        // A stop cancelled before the helper has finished kills it: nothing could stop it later.
+        var pidFile = Path.Combine(app.Home, "helper.pid");
+        Environment.SetEnvironmentVariable(helperVariable, AppHarness.WriteScript(Path.Combine(app.Home, "slow"),
+            $"echo $$ > '{pidFile}'\necho READY\nexec sleep 30"));
+        var recorder = app.Services.AudioRecordingService;
+        await recorder.StartAsync(MeetingMode.PhysicalMeeting, "Slow", new Progress<AudioCaptureProgress>(), CancellationToken.None);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => recorder.StopAsync(new CancellationTokenSource(300).Token));
+        Assert.False(Directory.Exists("/proc/" + File.ReadAllText(pidFile).Trim()));
     }
 }

@@ -297,18 +297,18 @@ internal static class Answers
         return LoopbackResponse.Json(new JsonObject { ["choices"] = new JsonArray(new JsonObject { ["message"] = message }) }.ToJsonString());
     }
 
-    /// <summary>Plain text for one file; timed segments (verbose_json) per side of a recorded call.</summary>
+    /// <summary>
+    /// Plain text for one file; timed segments (verbose_json) per side of a recorded call. The
+    /// other side's short "On Friday." overlaps the microphone's longer line, which is no echo.
+    /// </summary>
     private static LoopbackResponse Transcription(string body)
     {
         if (!body.Contains("verbose_json")) return new(200, Encoding.UTF8.GetBytes(Transcript + "\n"), "text/plain");
-        var microphone = body.Contains(".mic.wav");
-        var segment = new JsonObject
-        {
-            ["start"] = microphone ? 3 : 0,
-            ["end"] = microphone ? 5 : 2,
-            ["text"] = microphone ? " I will send the numbers on Friday." : " We cut the travel budget by ten percent.",
-        };
-        return LoopbackResponse.Json(new JsonObject { ["segments"] = new JsonArray(segment) }.ToJsonString());
+        JsonObject Segment(int start, int end, string text) => new() { ["start"] = start, ["end"] = end, ["text"] = text };
+        var segments = body.Contains(".mic.wav")
+            ? new JsonArray(Segment(3, 5, " I will send the numbers on Friday."))
+            : new JsonArray(Segment(0, 2, " We cut the travel budget by ten percent."), Segment(4, 5, " On Friday."));
+        return LoopbackResponse.Json(new JsonObject { ["segments"] = segments }.ToJsonString());
     }
 
     public static string WriteTranscript(string folder)

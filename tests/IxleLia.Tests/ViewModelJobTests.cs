@@ -212,6 +212,16 @@ public class ViewModelJobTests
         Assert.DoesNotContain(vm.Templates, t => t.Name == "Retro");
         Assert.DoesNotContain(await app.Services.TemplateStore.LoadAllAsync(CancellationToken.None), t => t.DisplayName == "Retro");
         Assert.Equal(first, vm.SelectedTemplate!.Id);
+
+        // A custom-templates file that cannot be read is not rewritten (and so erased) by a save.
+        var file = Path.Combine(app.Home, ".config", "IxleLia", "templates", "custom-templates.json");
+        const string unreadable = "[{\"id\": \"custom-1\", \"displayName\": \"Retro\",";
+        File.WriteAllText(file, unreadable);
+        vm.OpenCustomTemplateEditorCommand.Execute(null);
+        vm.CustomTemplateName = "Planning";
+        vm.CustomTemplatePrompt = "List the goals.";
+        await Assert.ThrowsAnyAsync<System.Text.Json.JsonException>(() => vm.SaveCustomTemplateCommand.ExecuteAsync(null));
+        Assert.Equal(unreadable, File.ReadAllText(file));
     }
 
     [AvaloniaFact]

@@ -333,8 +333,9 @@ public sealed class MeetingSummaryPipeline
                     current.Clear();
 
                     // Overlap is carried only when the flushed chunk is longer than the overlap
-                    // size; an overlapCharacters value of 0 turns carrying off entirely.
-                    if (overlapCharacters > 0 && chunk.Length > overlapCharacters)
+                    // size and the next segment is not sliced (a slice takes no overlap); an
+                    // overlapCharacters value of 0 turns carrying off entirely.
+                    if (overlapCharacters > 0 && chunk.Length > overlapCharacters && segment.Length <= maxCharacters)
                     {
                         // Takes the last overlapCharacters characters of the flushed chunk. With
                         // overlap 20, a 60-character chunk carries its final 20 characters into
@@ -378,8 +379,7 @@ public sealed class MeetingSummaryPipeline
                 // boundaries visible to the model and to the overlap search.
                 if (current.Length > 0)
                 {
-                    current.AppendLine();
-                    current.AppendLine();
+                    current.Append("\n\n");
                 }
 
                 current.Append(segment);
@@ -668,7 +668,8 @@ public sealed class MeetingSummaryPipeline
         // Invalid JSON throws JsonException. Fields that are absent or of the wrong type become an
         // empty string or an empty list, not an error.
         var json = JsonJsonEnvelope.Unwrap(rawJson);
-        var root = JsonDocument.Parse(json).RootElement;
+        using var document = JsonDocument.Parse(json);
+        var root = document.RootElement;
 
         return new ChunkAnalysis(
             ReadString(root, "summary"),
@@ -687,7 +688,8 @@ public sealed class MeetingSummaryPipeline
     private static MeetingReport ParseMeetingReport(string rawJson)
     {
         var json = JsonJsonEnvelope.Unwrap(rawJson);
-        var root = JsonDocument.Parse(json).RootElement;
+        using var document = JsonDocument.Parse(json);
+        var root = document.RootElement;
 
         var actionItems = new List<MeetingActionItem>();
         // Action items are read only when the property is an array. Each entry keeps the model's

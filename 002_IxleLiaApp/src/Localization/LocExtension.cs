@@ -7,6 +7,7 @@
 using System;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml;
+using Avalonia.Utilities;
 
 namespace IxleLia.App.Localization;
 
@@ -38,10 +39,12 @@ public sealed class LocalizedString : System.ComponentModel.INotifyPropertyChang
     {
         _key = key;
         // The handler only raises the change notification; Value fetches the current text each
-        // time it is read.
-        LocalizationManager.Instance.CultureChanged += (_, _) =>
+        // time it is read. The subscription is weak, so the singleton does not keep discarded
+        // windows and their bindings alive.
+        WeakEventHandlerManager.Subscribe<LocalizationManager, EventArgs, LocalizedString>(LocalizationManager.Instance,
+            nameof(LocalizationManager.CultureChanged), (_, _) =>
             PropertyChanged?.Invoke(this,
-                new System.ComponentModel.PropertyChangedEventArgs("Value"));
+                new System.ComponentModel.PropertyChangedEventArgs("Value")));
     }
 
     /// <summary>

@@ -97,10 +97,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Any failure, including a network error, is swallowed, so a failed check looks the same as
-    /// "no update". HasUpdate is only ever set to true here.
+    /// Any failure, including a network error, is caught and returned, so the background check
+    /// stays silent while the manual check can report it. HasUpdate is only ever set to true here.
     /// </summary>
-    private async Task CheckForUpdateAsync()
+    private async Task<Exception?> CheckForUpdateAsync()
     {
         try
         {
@@ -122,7 +122,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 });
             }
         }
-        catch { }
+        catch (Exception ex) { return ex; }
+        return null;
     }
 
     [RelayCommand] private void ToggleApiKeyVisibility() => IsApiKeyRevealed = !IsApiKeyRevealed;
@@ -134,7 +135,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         UpdateCheckResult = L("CheckingForUpdates");
         StatusMessage = L("CheckingForUpdates");
-        await CheckForUpdateAsync();
+        var error = await CheckForUpdateAsync();
         // ToString(3) gives major.minor.build, for example "1.4.2"; "?" is shown when the entry
         // assembly or its version is unavailable.
         var current = Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "?";
@@ -143,6 +144,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (HasUpdate)
         {
             UpdateCheckResult = string.Format(L("UpdateFoundShort"), UpdateVersion);
+        }
+        else if (error is not null)
+        {
+            UpdateCheckResult = StatusMessage = "Could not check for updates: " + error.Message;
         }
         else
         {

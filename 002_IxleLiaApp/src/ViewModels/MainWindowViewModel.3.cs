@@ -16,6 +16,7 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using System.Text.RegularExpressions;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -102,7 +103,7 @@ public sealed partial class MainWindowViewModel
         // Works on a local copy of the process field, and does nothing if no player is running or
         // it has already exited.
         var proc = _audioPlayerProcess;
-        if (proc is null || proc.HasExited)
+        if (_audioPausedAt is null && (proc is null || proc.HasExited))
         {
             return;
         }
@@ -124,16 +125,19 @@ public sealed partial class MainWindowViewModel
             {
                 // When the signal cannot be sent (for example on Windows, where TrySendSignal
                 // always returns false), the current position is stored and the player is killed,
-                // keeping the UI position as it was.
+                // keeping the UI position as it was. Playback stays paused there, so Resume starts
+                // a new player at the stored position.
                 _audioElapsedAtStartSec = CurrentPlaybackPositionSec();
                 StopAudioPlayback(keepUiPosition: true);
+                _audioPausedAt = _audioPlaybackStartTime = DateTime.UtcNow;
+                IsPlayingAudio = true;
             }
         }
         else
         {
             // ── Resume ────────────────────────────────────────────────────────
             // SIGCONT is 18 on Linux and 19 on macOS
-            if (TrySendSignal(proc.Id, OperatingSystem.IsLinux() ? 18 : 19))
+            if (proc is not null && TrySendSignal(proc.Id, OperatingSystem.IsLinux() ? 18 : 19))
             {
                 // Shifting the start time forward by the pause length removes the paused span from
                 // the elapsed formula. Example: started at T, paused at T+5 s, resumed at T+8 s
@@ -142,6 +146,12 @@ public sealed partial class MainWindowViewModel
                 _audioPlaybackStartTime += pausedDuration;
                 _audioPausedAt = null;
                 _audioPlaybackTimer?.Start();
+            }
+            else
+            {
+                // The player was killed at pause (no signal support), so a new one starts at the
+                // stored position.
+                PlayAudio(CurrentPlaybackPositionSec());
             }
         }
 
@@ -418,9 +428,11 @@ public sealed partial class MainWindowViewModel
         {
             if (IsRecording)
             {
-                // Stopping the recorder is called only while a recording is active, and any
-                // exception it throws synchronously is swallowed.
-                _audioRecordingService.StopAsync(CancellationToken.None);
+                // Stopping the recorder is called only while a recording is active and waited for
+                // (off the UI thread, at most 10 s), so the helper finishes the file before the app
+                // exits; any exception it throws is swallowed.
+                using var stopLimit = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                Task.Run(() => _audioRecordingService.StopAsync(stopLimit.Token)).GetAwaiter().GetResult();
             }
         }
         catch { }
@@ -440,11 +452,11 @@ public sealed partial class MainWindowViewModel
 
         try
         {
-            if (_audioPlayerProcess is not null && !_audioPlayerProcess.HasExited)
+            if (_audioPlayerProcess is not null)
             {
-                // The process is disposed only when it was still running. A process that already
-                // exited is just dereferenced in the finally block.
-                _audioPlayerProcess.Kill();
+                // A running player is killed; an exited one is only disposed, so no process
+                // handle is left behind.
+                if (!_audioPlayerProcess.HasExited) _audioPlayerProcess.Kill();
                 _audioPlayerProcess.Dispose();
             }
         }
@@ -523,10 +535,10 @@ public sealed partial class MainWindowViewModel
                 CreateNoWindow = true
             };
             startInfo.ArgumentList.Add("-c");
-            // The path is embedded in a single-quoted PowerShell string, where a quote is written
-            // doubled. Example: O'Brien.wav becomes 'O''Brien.wav'. Rate is not applied on this
-            // branch.
-            startInfo.ArgumentList.Add($"(New-Object Media.SoundPlayer '{filePath?.Replace("'", "''")}').PlaySync()");
+            // The path reaches the script as an environment variable, never as script text, so no
+            // quote in a file name can end the string. Rate is not applied on this branch.
+            startInfo.Environment["IXLELIA_PLAY_PATH"] = filePath;
+            startInfo.ArgumentList.Add("(New-Object Media.SoundPlayer $env:IXLELIA_PLAY_PATH).PlaySync()");
         }
         else
         {
@@ -546,10 +558,11 @@ public sealed partial class MainWindowViewModel
             // as no player.
             _audioPlayerProcess = Process.Start(startInfo);
         }
-        catch
+        catch (Exception ex)
         {
-            // A missing player executable is swallowed, so playback fails silently while the UI
-            // timer keeps running.
+            // A missing player executable ends playback and says why, so no silent clock runs on.
+            StopAudioPlayback(keepUiPosition: false);
+            StatusMessage = "Could not play audio: " + ex.Message;
             return;
         }
 
@@ -1142,7 +1155,7 @@ public sealed partial class MainWindowViewModel
                     body = L("ErrApiKeyInvalid");
                     StatusMessage = string.Format(L("ErrApiKeyInvalidStatus"), providerLabel);
                 }
-                else if (errMsg.Contains("429", StringComparison.Ordinal) || errMsg.Contains("rate", StringComparison.OrdinalIgnoreCase) || errMsg.Contains("quota", StringComparison.OrdinalIgnoreCase))
+                else if (errMsg.Contains("429", StringComparison.Ordinal) || Regex.IsMatch(errMsg, @"\brate", RegexOptions.IgnoreCase) || errMsg.Contains("quota", StringComparison.OrdinalIgnoreCase))
                 {
                     title = string.Format(L("ErrRateLimitTitle"), providerLabel);
                     body = L("ErrRateLimit");

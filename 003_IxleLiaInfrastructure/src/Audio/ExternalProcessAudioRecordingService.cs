@@ -19,10 +19,11 @@ public sealed class ExternalProcessAudioRecordingService : IAudioRecordingServic
     private static readonly SemaphoreSlim MacBuildGate = new(1, 1);
     private RecordingSession? _activeSession;
     private RecordingSession? _activeMicSession;
+    private bool _starting;
 
     public async Task StartAsync(MeetingMode meetingMode, string topic, IProgress<AudioCaptureProgress> progress, CancellationToken cancellationToken)
     {
-        if (_activeSession is not null)
+        if (_activeSession is not null || _starting)
         {
             throw new InvalidOperationException("A recording session is already active.");
         }
@@ -40,7 +41,12 @@ public sealed class ExternalProcessAudioRecordingService : IAudioRecordingServic
         progress.Report(new AudioCaptureProgress(0, TimeSpan.Zero, "Preparing audio capture"));
 
         var captureMode = meetingMode == MeetingMode.OnlineMeeting ? "system" : "microphone";
-        var session = await StartHelperSessionAsync(captureMode, outputFilePath, progress, cancellationToken);
+        // _starting covers the helper's start (and build), so a concurrent start is rejected
+        // before the session exists.
+        _starting = true;
+        RecordingSession session;
+        try { session = await StartHelperSessionAsync(captureMode, outputFilePath, progress, cancellationToken); }
+        finally { _starting = false; }
         // Set before the ready wait, so a concurrent start is rejected even while the helper is
         // still starting.
         _activeSession = session;
@@ -276,7 +282,18 @@ public sealed class ExternalProcessAudioRecordingService : IAudioRecordingServic
             var standardOutputTask = buildProcess.StandardOutput.ReadToEndAsync(cancellationToken);
             var standardErrorTask = buildProcess.StandardError.ReadToEndAsync(cancellationToken);
 
-            await buildProcess.WaitForExitAsync(cancellationToken);
+            try
+            {
+                await buildProcess.WaitForExitAsync(cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled build is ended before the gate is released, so no second build
+                // runs into the same folder.
+                buildProcess.Kill(entireProcessTree: true);
+                await buildProcess.WaitForExitAsync(CancellationToken.None);
+                throw;
+            }
 
             var standardOutput = await standardOutputTask;
             var standardError = await standardErrorTask;
@@ -485,6 +502,13 @@ public sealed class ExternalProcessAudioRecordingService : IAudioRecordingServic
                 }
 
                 await _process.WaitForExitAsync(cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                // The service has already cleared this session, so a helper left running here
+                // could never be stopped: it is killed before the cancellation goes on.
+                await AbortAsync(CancellationToken.None);
+                throw;
             }
             finally
             {

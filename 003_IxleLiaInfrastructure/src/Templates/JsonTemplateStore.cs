@@ -48,7 +48,7 @@ public sealed class JsonTemplateStore : ITemplateStore
             throw new InvalidOperationException("Built-in templates cannot be modified.");
         }
 
-        var custom = (await LoadCustomAsync(cancellationToken)).ToList();
+        var custom = (await LoadCustomAsync(cancellationToken, forUpdate: true)).ToList();
         // A match is replaced at its old position and takes the new id's casing, so saving
         // "Weekly" over "weekly" stores "Weekly".
         var index = custom.FindIndex(t => string.Equals(t.Id, template.Id, StringComparison.OrdinalIgnoreCase));
@@ -66,13 +66,13 @@ public sealed class JsonTemplateStore : ITemplateStore
 
     public async Task DeleteAsync(string templateId, CancellationToken cancellationToken)
     {
-        var custom = (await LoadCustomAsync(cancellationToken)).ToList();
+        var custom = (await LoadCustomAsync(cancellationToken, forUpdate: true)).ToList();
         // Every match is removed. An unknown id still rewrites the file with the same contents.
         custom.RemoveAll(t => string.Equals(t.Id, templateId, StringComparison.OrdinalIgnoreCase));
         await PersistAsync(custom, cancellationToken);
     }
 
-    private async Task<IReadOnlyList<ReportTemplate>> LoadCustomAsync(CancellationToken cancellationToken)
+    private async Task<IReadOnlyList<ReportTemplate>> LoadCustomAsync(CancellationToken cancellationToken, bool forUpdate = false)
     {
         if (!File.Exists(_filePath))
         {
@@ -87,17 +87,24 @@ public sealed class JsonTemplateStore : ITemplateStore
             // never mark a template as built-in.
             return (data?.Select(t => t with { IsBuiltIn = false }).ToArray()) ?? Array.Empty<ReportTemplate>();
         }
-        catch
+        catch when (!forUpdate)
         {
-            // Any failure, including a cancelled read, gives an empty list.
+            // For listing, any failure, including a cancelled read, gives an empty list. Save and
+            // delete get the error instead, so they never rewrite a file they could not read.
             return Array.Empty<ReportTemplate>();
         }
     }
 
     private async Task PersistAsync(List<ReportTemplate> templates, CancellationToken cancellationToken)
     {
-        // File.Create truncates an existing file, so the whole list is written again.
-        await using var stream = File.Create(_filePath);
-        await JsonSerializer.SerializeAsync(stream, templates, SerializerOptions, cancellationToken);
+        // The whole list is written to a temporary file that then replaces the old one, so a
+        // failed or cancelled write leaves the previous file whole.
+        var temporaryPath = _filePath + ".tmp";
+        await using (var stream = File.Create(temporaryPath))
+        {
+            await JsonSerializer.SerializeAsync(stream, templates, SerializerOptions, cancellationToken);
+        }
+
+        File.Move(temporaryPath, _filePath, overwrite: true);
     }
 }

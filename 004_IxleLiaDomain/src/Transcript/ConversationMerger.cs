@@ -16,7 +16,7 @@ public static class ConversationMerger
     private const double EchoOverlapSlack = 3;
 
     /// <summary>
-    /// Fraction of the shorter segment's words that must also appear in the overlapping
+    /// Fraction of the microphone segment's words that must also appear in the overlapping
     /// system segment for the 'Me' line to be treated as an echo and dropped. Exact comparison would be
     /// defeated by ASR boundary noise ('a' missing, 'and' dropped) - a majority overlap is reliable.
     /// </summary>
@@ -97,9 +97,10 @@ public static class ConversationMerger
             // time; e.g. 4 of 5 mic words found gives 0.8, at or above 0.65, so the line is
             // dropped.
             var overlap = micWords.Count(systemWords.Contains);
-            // Dividing by the shorter side lets a short mic fragment fully contained in a long
-            // system segment score 1.0; can exceed 1 when mic words repeat.
-            var similarity = overlap / (double)Math.Min(micWords.Count, systemWords.Count);
+            // Dividing by the mic side lets a short mic fragment fully contained in a long
+            // system segment score 1.0, while a long mic line that merely shares a few words
+            // with a short system segment scores low and is kept.
+            var similarity = overlap / (double)micWords.Count;
             if (similarity >= EchoSimilarityThreshold) return true;
         }
 
