@@ -7,7 +7,6 @@
 using System;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml;
-using Avalonia.Utilities;
 
 namespace IxleLia.App.Localization;
 
@@ -38,14 +37,13 @@ public sealed class LocalizedString : System.ComponentModel.INotifyPropertyChang
     public LocalizedString(string key)
     {
         _key = key;
-        // The handler only raises the change notification; Value fetches the current text each
-        // time it is read. The subscription is weak, so the singleton does not keep discarded
-        // windows and their bindings alive.
-        WeakEventHandlerManager.Subscribe<LocalizationManager, EventArgs, LocalizedString>(LocalizationManager.Instance,
-            nameof(LocalizationManager.CultureChanged), (_, _) =>
-            PropertyChanged?.Invoke(this,
-                new System.ComponentModel.PropertyChangedEventArgs("Value")));
     }
+
+    // The handler only raises the change notification; Value fetches the current text each
+    // time it is read.
+    private void OnCultureChanged(object? sender, EventArgs e) =>
+        _propertyChanged?.Invoke(this,
+            new System.ComponentModel.PropertyChangedEventArgs("Value"));
 
     /// <summary>
     /// The text is looked up on every read, so after a switch the binding gets the new language's
@@ -53,5 +51,23 @@ public sealed class LocalizedString : System.ComponentModel.INotifyPropertyChang
     /// </summary>
     public string Value => LocalizationManager.Instance[_key];
 
-    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    private System.ComponentModel.PropertyChangedEventHandler? _propertyChanged;
+
+    /// <summary>
+    /// The singleton is subscribed to only while a binding listens (Avalonia drops its weak
+    /// listener once the bound control is gone), so discarded windows are not kept alive.
+    /// </summary>
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged
+    {
+        add
+        {
+            if (_propertyChanged is null) LocalizationManager.Instance.CultureChanged += OnCultureChanged;
+            _propertyChanged += value;
+        }
+        remove
+        {
+            _propertyChanged -= value;
+            if (_propertyChanged is null) LocalizationManager.Instance.CultureChanged -= OnCultureChanged;
+        }
+    }
 }
