@@ -45,8 +45,15 @@ public sealed class ExternalProcessAudioRecordingService : IAudioRecordingServic
         // before the session exists.
         _starting = true;
         RecordingSession session;
-        try { session = await StartHelperSessionAsync(captureMode, outputFilePath, progress, cancellationToken); }
-        finally { _starting = false; }
+        try
+        {
+            session = await StartHelperSessionAsync(captureMode, outputFilePath, progress, cancellationToken);
+        }
+        finally
+        {
+            _starting = false;
+        }
+
         // Set before the ready wait, so a concurrent start is rejected even while the helper is
         // still starting.
         _activeSession = session;
