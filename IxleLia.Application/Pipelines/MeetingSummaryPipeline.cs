@@ -193,7 +193,7 @@ public sealed class MeetingSummaryPipeline
         // provider's own default model.
         var resolvedModel = string.IsNullOrWhiteSpace(request.Context.ModelOverride)
             ? provider.DefaultModel
-            : request.Context.ModelOverride!.Trim();
+            : request.Context.ModelOverride.Trim();
         // The provider kind's enum name is stored as text in the cost record that the exporter
         // receives.
         var costInfo = new ReportCostInfo(estimatedInputTokens, estimatedOutputTokens, estimatedCost, provider.ProviderKind.ToString(), resolvedModel);
@@ -625,7 +625,7 @@ public sealed class MeetingSummaryPipeline
     /// <summary>
     /// Removes optional fenced-code markup from model responses before JSON parsing.
     /// </summary>
-    private static class JsonJsonEnvelope
+    private static class JsonEnvelope
     {
         /// <summary>
         /// Removes markdown code fences and trims whitespace.
@@ -667,7 +667,7 @@ public sealed class MeetingSummaryPipeline
     {
         // Invalid JSON throws JsonException. Fields that are absent or of the wrong type become an
         // empty string or an empty list, not an error.
-        var json = JsonJsonEnvelope.Unwrap(rawJson);
+        var json = JsonEnvelope.Unwrap(rawJson);
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
 
@@ -687,7 +687,7 @@ public sealed class MeetingSummaryPipeline
     /// <returns>The parsed meeting report.</returns>
     private static MeetingReport ParseMeetingReport(string rawJson)
     {
-        var json = JsonJsonEnvelope.Unwrap(rawJson);
+        var json = JsonEnvelope.Unwrap(rawJson);
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
 
