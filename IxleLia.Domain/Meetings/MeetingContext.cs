@@ -5,7 +5,7 @@ namespace IxleLia.Domain.Meetings;
 /// through to the reporting pipeline. Template/language/model overrides
 /// allow different meetings to produce different reports without changing global preferences.
 /// </summary>
-/// <param name="MeetingMode">Selected capture mode (Meeting / Interview / Lecture).</param>
+/// <param name="MeetingMode">Selected capture mode (online or physical meeting).</param>
 /// <param name="Topic">User-supplied topic, may be empty.</param>
 /// <param name="MiniPrompt">Free-text rolling context.</param>
 /// <param name="OutputDirectory">Root folder where reports of this meeting are written.</param>

@@ -6,4 +6,4 @@ namespace IxleLia.Domain.Transcript;
 public sealed record TranscriptSnapshot(
     string RawText,
     string NormalizedText,
-    System.Collections.Generic.IReadOnlyList<TranscriptChunk> Chunks);
+    IReadOnlyList<TranscriptChunk> Chunks);
