@@ -10,8 +10,8 @@ namespace IxleLia.Infrastructure.Audio;
 // This avoids false positives from the parent apps, which stay running even while idle.
 public sealed class MeetingDetector : IMeetingDetector
 {
-    // Process name (without extension) substring -> detector/app name reported to callers.
-    private static readonly (string ProcessName, string Detector)[] Signals =
+    // Process name (without extension) substring -> app name reported to callers.
+    private static readonly (string ProcessName, string AppName)[] Signals =
     [
         ("CptHost", "Zoom"),
         ("atmgr", "Webex"),
@@ -90,13 +90,13 @@ public sealed class MeetingDetector : IMeetingDetector
 
         try
         {
-            foreach (var (processName, detector) in Signals)
+            foreach (var (processName, appName) in Signals)
             {
                 // Substring match on the process name, ignoring case. Signals are checked in array
                 // order, so Zoom wins when both apps are in a call.
                 if (processes.Any(process => process.ProcessName.Contains(processName, StringComparison.OrdinalIgnoreCase)))
                 {
-                    return detector;
+                    return appName;
                 }
             }
 
