@@ -28,15 +28,15 @@ public sealed class ExternalProcessAudioRecordingService : IAudioRecordingServic
             throw new InvalidOperationException("A recording session is already active.");
         }
 
-        var appDataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxleLia", "recordings");
+        var recordingsDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxleLia", "recordings");
 
-        Directory.CreateDirectory(appDataRoot);
+        Directory.CreateDirectory(recordingsDirectory);
 
         // Invalid file-name characters and spaces become '-', and leading or trailing dashes are
         // trimmed. For example, "Q3 plan/review" becomes "Q3-plan-review". A blank topic falls
         // back to the lowercased mode name.
         var safeTopic = string.IsNullOrWhiteSpace(topic) ? meetingMode.ToString().ToLowerInvariant() : string.Concat(topic.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) || ch == ' ' ? '-' : ch)).Trim('-');
-        var outputFilePath = Path.Combine(appDataRoot, $"{DateTimeOffset.Now:yyyyMMdd-HHmmss}-{safeTopic}.wav");
+        var outputFilePath = Path.Combine(recordingsDirectory, $"{DateTimeOffset.Now:yyyyMMdd-HHmmss}-{safeTopic}.wav");
 
         progress.Report(new AudioCaptureProgress(0, TimeSpan.Zero, "Preparing audio capture"));
 
