@@ -352,11 +352,10 @@ public sealed class ExternalProcessAudioRecordingService : IAudioRecordingServic
     {
         // The generic variable takes precedence over the OS-specific one. A path that is set but
         // does not exist is ignored rather than reported as an error.
-        var overridePath = Environment.GetEnvironmentVariable("GENERATIVE_RAY_AUDIO_HELPER_PATH")
+        helperPath = Environment.GetEnvironmentVariable("GENERATIVE_RAY_AUDIO_HELPER_PATH")
             ?? Environment.GetEnvironmentVariable(OperatingSystem.IsMacOS() ? "GENERATIVE_RAY_AUDIO_HELPER_PATH_MACOS" : "GENERATIVE_RAY_AUDIO_HELPER_PATH_WINDOWS")
             ?? string.Empty;
 
-        helperPath = overridePath;
         return !string.IsNullOrWhiteSpace(helperPath) && File.Exists(helperPath);
     }
 
