@@ -28,15 +28,15 @@ public sealed class ExternalProcessAudioRecordingService : IAudioRecordingServic
             throw new InvalidOperationException("A recording session is already active.");
         }
 
-        var appDataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxleLia", "recordings");
+        var recordingsDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxleLia", "recordings");
 
-        Directory.CreateDirectory(appDataRoot);
+        Directory.CreateDirectory(recordingsDirectory);
 
         // Invalid file-name characters and spaces become '-', and leading or trailing dashes are
         // trimmed. For example, "Q3 plan/review" becomes "Q3-plan-review". A blank topic falls
         // back to the lowercased mode name.
         var safeTopic = string.IsNullOrWhiteSpace(topic) ? meetingMode.ToString().ToLowerInvariant() : string.Concat(topic.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) || ch == ' ' ? '-' : ch)).Trim('-');
-        var outputFilePath = Path.Combine(appDataRoot, $"{DateTimeOffset.Now:yyyyMMdd-HHmmss}-{safeTopic}.wav");
+        var outputFilePath = Path.Combine(recordingsDirectory, $"{DateTimeOffset.Now:yyyyMMdd-HHmmss}-{safeTopic}.wav");
 
         progress.Report(new AudioCaptureProgress(0, TimeSpan.Zero, "Preparing audio capture"));
 
@@ -352,11 +352,10 @@ public sealed class ExternalProcessAudioRecordingService : IAudioRecordingServic
     {
         // The generic variable takes precedence over the OS-specific one. A path that is set but
         // does not exist is ignored rather than reported as an error.
-        var overridePath = Environment.GetEnvironmentVariable("GENERATIVE_RAY_AUDIO_HELPER_PATH")
+        helperPath = Environment.GetEnvironmentVariable("GENERATIVE_RAY_AUDIO_HELPER_PATH")
             ?? Environment.GetEnvironmentVariable(OperatingSystem.IsMacOS() ? "GENERATIVE_RAY_AUDIO_HELPER_PATH_MACOS" : "GENERATIVE_RAY_AUDIO_HELPER_PATH_WINDOWS")
             ?? string.Empty;
 
-        helperPath = overridePath;
         return !string.IsNullOrWhiteSpace(helperPath) && File.Exists(helperPath);
     }
 
