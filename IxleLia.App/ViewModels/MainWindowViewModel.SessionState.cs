@@ -5,7 +5,9 @@
  * raises change notifications, so bindings must use those properties, not the fields. The class
  * must stay partial for that generated code to compile into it.
  */
-using CommunityToolkit.Mvvm.ComponentModel;namespace IxleLia.App.ViewModels;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace IxleLia.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
