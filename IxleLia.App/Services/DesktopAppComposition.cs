@@ -29,13 +29,13 @@ public static class DesktopAppComposition
         var liveCaptureCapabilityService = new LiveCaptureCapabilityService();
         var audioRecordingService = new ExternalProcessAudioRecordingService();
         var transcriptionService = new CloudTranscriptionService(httpClient);
-        var reportLogStore = new IxleLia.Infrastructure.Reports.JsonReportLogStore();
+        var reportLogStore = new JsonReportLogStore();
         var updateChecker = new IxleLia.Infrastructure.Updates.WebsiteUpdateChecker(httpClient);
         // Update downloads get their own client so their twenty-minute limit doesn't loosen the
         // shared one.
         var updateDownloadClient = ServiceBaseUrlHandler.CreateClient(TimeSpan.FromMinutes(20));
         var updateInstaller = new IxleLia.Infrastructure.Updates.UpdateInstaller(updateDownloadClient);
-        var meetingDetector = new IxleLia.Infrastructure.Audio.MeetingDetector();
+        var meetingDetector = new MeetingDetector();
 
         var licenseHttpClient = ServiceBaseUrlHandler.CreateClient(TimeSpan.FromSeconds(15));
         // Trial state lives in a license subfolder of the settings directory.
@@ -54,8 +54,8 @@ public static class DesktopAppComposition
         // Templates are stored in a templates subfolder of the settings directory.
         var templateStore = new IxleLia.Infrastructure.Templates.JsonTemplateStore(
             Path.Combine(AppDataPaths.GetSettingsDirectory(), "templates"));
-        var reportFormatExporter = new IxleLia.Infrastructure.Reports.ReportFormatExporter();
-        var transcriptChatService = new IxleLia.Infrastructure.Providers.TranscriptChatService(httpClient);
+        var reportFormatExporter = new ReportFormatExporter();
+        var transcriptChatService = new TranscriptChatService(httpClient);
 
         var telemetryHttpClient = ServiceBaseUrlHandler.CreateClient(TimeSpan.FromSeconds(8));
         // Telemetry reuses the same secret vault that licensing receives.
@@ -63,7 +63,7 @@ public static class DesktopAppComposition
             telemetryHttpClient, secretVault);
 
         // Shares the AI provider HTTP client.
-        var modelCatalogService = new IxleLia.Infrastructure.Providers.ModelCatalogService(httpClient);
+        var modelCatalogService = new ModelCatalogService(httpClient);
 
         // The arguments are positional, so their order must match the DesktopAppServices
         // constructor.

@@ -236,7 +236,7 @@ public sealed partial class MainWindowViewModel
 
             // A new 250 ms DispatcherTimer is created on each play, so ticks run on the UI thread;
             // StopAudioPlayback stops the previous one and drops it.
-            _audioPlaybackTimer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+            _audioPlaybackTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
             _audioPlaybackTimer.Tick += (_, _) =>
             {
                 var now = DateTime.UtcNow;
@@ -710,7 +710,7 @@ public sealed partial class MainWindowViewModel
             SelectedReportConfidence.Clear();
 
             var currentSection = "";
-            var summaryLines = new System.Collections.Generic.List<string>();
+            var summaryLines = new List<string>();
             var provider = "";
 
             foreach (var line in lines)
