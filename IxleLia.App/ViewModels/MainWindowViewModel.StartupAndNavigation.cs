@@ -49,7 +49,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
 
             SelectedMeetingMode    = FindOption(MeetingModes,             settings.LastMeetingMode);
-            SelectedProvider       = FindOption(Providers,                (object)settings.LastProvider);
+            SelectedProvider       = FindOption(Providers,                settings.LastProvider);
             // A null saved report language is mapped to the empty value, which is the value of the
             // Auto entry built in BuildReportLanguages.
             SelectedReportLanguage = FindOption(ReportLanguages,          settings.ReportLanguage ?? "");
@@ -305,8 +305,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // speaker/system file; transcribe them as a conversation with named sides.
         string micPath = MicSidecarPath(audioFilePath);
         return File.Exists(micPath)
-            ? ((ITranscriptionService)_transcriptionService).TranscribeConversationAsync(audioFilePath, micPath, cancellationToken)
-            : ((ITranscriptionService)_transcriptionService).TranscribeAsync(audioFilePath, cancellationToken);
+            ? _transcriptionService.TranscribeConversationAsync(audioFilePath, micPath, cancellationToken)
+            : _transcriptionService.TranscribeAsync(audioFilePath, cancellationToken);
     }
 
     /// <summary>
