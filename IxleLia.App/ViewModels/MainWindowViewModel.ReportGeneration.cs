@@ -539,8 +539,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 SetProcessingStep(1, 2, _transcriptionService.GetTranscriptionMethodLabel());
                 var transcription = await Task.Run(() => TranscribeSmartAsync(filePath));
                 // Audio imports also pick up a notes sidecar beside the imported file.
-                var notes = await LoadNotesSidecarAsync(filePath);
-                MeetingNotes = notes;
+                MeetingNotes = await LoadNotesSidecarAsync(filePath);
                 TranscriptText = transcription.TranscriptText;
                 TranscriptFilePath = transcription.TranscriptFilePath;
 
@@ -556,8 +555,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // A text file becomes the transcript as it is, and the file itself is recorded as
                 // the transcript path; with no transcription, the progress has one step instead of
                 // two.
-                var text = await File.ReadAllTextAsync(filePath);
-                TranscriptText = text;
+                TranscriptText = await File.ReadAllTextAsync(filePath);
                 TranscriptFilePath = filePath;
                 SetProcessingStep(1, 1, L("StatusGeneratingReport"));
             }
