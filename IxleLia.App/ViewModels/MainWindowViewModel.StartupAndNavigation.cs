@@ -229,7 +229,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private static string L(string key) => LocalizationManager.Instance[key];
 
-    /// <summary>Path of the microphone sidecar recording for a versammling audio
+    /// <summary>Path of the microphone sidecar recording for an online-meeting audio
     /// file: "<name>.wav" → "<name>.mic.wav" (the speaker file keeps the plain
     /// name so recordings made before sidecars existed keep working).</summary>
     private static string MicSidecarPath(string audioFilePath)
@@ -301,7 +301,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         _transcriptionService.ConfigureAccuracy(CurrentTranscriptionAccuracy());
         _transcriptionService.EnableCloudTranscription(CloudTranscriptionEnabled);
 
-        // Versammling recordings carry their microphone as a sidecar next to the
+        // Online-meeting recordings carry their microphone as a sidecar next to the
         // speaker/system file; transcribe them as a conversation with named sides.
         string micPath = MicSidecarPath(audioFilePath);
         return File.Exists(micPath)
