@@ -49,7 +49,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
 
             SelectedMeetingMode    = FindOption(MeetingModes,             settings.LastMeetingMode);
-            SelectedProvider       = FindOption(Providers,                (object)settings.LastProvider);
+            SelectedProvider       = FindOption(Providers,                settings.LastProvider);
             // A null saved report language is mapped to the empty value, which is the value of the
             // Auto entry built in BuildReportLanguages.
             SelectedReportLanguage = FindOption(ReportLanguages,          settings.ReportLanguage ?? "");
@@ -229,7 +229,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private static string L(string key) => LocalizationManager.Instance[key];
 
-    /// <summary>Path of the microphone sidecar recording for a versammling audio
+    /// <summary>Path of the microphone sidecar recording for an online-meeting audio
     /// file: "<name>.wav" → "<name>.mic.wav" (the speaker file keeps the plain
     /// name so recordings made before sidecars existed keep working).</summary>
     private static string MicSidecarPath(string audioFilePath)
@@ -301,12 +301,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         _transcriptionService.ConfigureAccuracy(CurrentTranscriptionAccuracy());
         _transcriptionService.EnableCloudTranscription(CloudTranscriptionEnabled);
 
-        // Versammling recordings carry their microphone as a sidecar next to the
+        // Online-meeting recordings carry their microphone as a sidecar next to the
         // speaker/system file; transcribe them as a conversation with named sides.
         string micPath = MicSidecarPath(audioFilePath);
         return File.Exists(micPath)
-            ? ((ITranscriptionService)_transcriptionService).TranscribeConversationAsync(audioFilePath, micPath, cancellationToken)
-            : ((ITranscriptionService)_transcriptionService).TranscribeAsync(audioFilePath, cancellationToken);
+            ? _transcriptionService.TranscribeConversationAsync(audioFilePath, micPath, cancellationToken)
+            : _transcriptionService.TranscribeAsync(audioFilePath, cancellationToken);
     }
 
     /// <summary>
